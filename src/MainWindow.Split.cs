@@ -85,24 +85,24 @@ namespace WpfApp1
                                halfWidth,
                                height))))
                     {
-                        Image outputLeft;
-                        Image outputRight;
+                        Image outputImageA;
+                        Image outputImageB;
 
                         // Only the output names swap. When leftIsA is false, the right half is
                         // saved under the A name and the left half under the B name.
                         if (leftIsA)
                         {
-                            outputLeft = left;
-                            outputRight = right;
+                            outputImageA = left;
+                            outputImageB = right;
                         }
                         else
                         {
-                            outputLeft = right;
-                            outputRight = left;
+                            outputImageA = right;
+                            outputImageB = left;
                         }
 
-                        // Profiles are cleared on left and right directly. outputLeft and
-                        // outputRight refer to the same two objects, so both saved files are
+                        // Profiles are cleared on left and right directly. outputImageA and
+                        // outputImageB refer to the same two objects, so both saved files are
                         // stripped either way.
                         left.Metadata.ExifProfile = null;
                         right.Metadata.ExifProfile = null;
@@ -117,12 +117,12 @@ namespace WpfApp1
                         right.Metadata.IptcProfile = null;
 
                         SaveImage(
-                            outputLeft,
+                            outputImageA,
                             outputFileA,
                             extension);
 
                         SaveImage(
-                            outputRight,
+                            outputImageB,
                             outputFileB,
                             extension);
                     }
